@@ -1,0 +1,8 @@
+namespace ChooseYourBed
+{
+	public enum MenuStyle
+	{
+		Map = 0,
+		List = 1,
+	}
+}
