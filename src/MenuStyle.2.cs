@@ -1,8 +1,0 @@
-namespace ChooseYourBed
-{
-	public enum MenuStyle
-	{
-		Map = 0,
-		List = 1,
-	}
-}
