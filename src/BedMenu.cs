@@ -399,8 +399,7 @@ namespace ChooseYourBed
                     }
                     if (GUILayout.Button("Forget", _btn, GUILayout.Width(70f * s)))
                     {
-                        BedStore.Beds.RemoveAt(i);
-                        BedStore.Save();
+                        BedStore.Forget(b);
                         ResetEdit();
                         GUILayout.EndHorizontal();
                         break; // list changed — re-draw next frame with the new contents
