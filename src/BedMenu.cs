@@ -146,6 +146,7 @@ namespace ChooseYourBed
             UseMap = ChooseYourBedPlugin.DeathMenuStyle.Value == MenuStyle.Map;
             if (UseMap)
                 MapView.Prepare();
+            BedLookup.AskAll();
         }
 
         public static void Draw()
@@ -504,6 +505,7 @@ namespace ChooseYourBed
         {
             Game.instance.GetPlayerProfile().SetCustomSpawnPoint(bed.Pos);
             RespawnPatches.ChoiceMade = true;
+            RespawnPatches.MenuChoice = true;
             RespawnPatches.LastChoice = bed;
             DeathMenuOpen = false;
             Notice = "";
@@ -514,6 +516,7 @@ namespace ChooseYourBed
         {
             Game.instance.GetPlayerProfile().ClearCustomSpawnPoint();
             RespawnPatches.ChoiceMade = true;
+            RespawnPatches.MenuChoice = true;
             RespawnPatches.LastChoice = null;
             DeathMenuOpen = false;
             Notice = "";
