@@ -97,7 +97,7 @@ public sealed class Host : IDisposable
     {
         string[] w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (w.Length == 0 || w[0].StartsWith("#")) return true;
-        int frames = 2;
+        int frames = 3;
         switch (w[0])
         {
             case "quit":
