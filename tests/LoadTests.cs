@@ -12,7 +12,7 @@ public class LoadTests
     {
         using var play = new Play("ManagerKey = F8\nMaxBeds = 5\nDeathMenuStyle = List");
 
-        Assert.Contains("[Info   : Choose Your Bed] Choose Your Bed 1.3.0 loaded.", play.Output);
+        Assert.Contains("[Info   : Choose Your Bed] Choose Your Bed 1.3.0 loaded.\n", play.Output);
         Assert.Equal(KeyCode.F8, ChooseYourBedPlugin.ManagerKey.Value);
         Assert.Equal(5, ChooseYourBedPlugin.MaxBeds.Value);
         Assert.Equal(MenuStyle.List, ChooseYourBedPlugin.DeathMenuStyle.Value);
