@@ -99,8 +99,8 @@ namespace ChooseYourBed
             if (key == _loadedKey) return true;
 
             // All three lists are cleared before reading, so beds and session ids from another
-            // world or character never carry over. _loadedKey is set before the read, so a file
-            // that fails to load is not retried on every call.
+            // world or character never carry over. A file that fails to load leaves _loadedKey
+            // null, so nothing is saved over it and the next call reads it again.
             Beds.Clear();
             Forgotten.Clear();
             SessionIds.Clear();
@@ -174,7 +174,7 @@ namespace ChooseYourBed
                     }
                 }
             }
-            catch (Exception e) { ChooseYourBedPlugin.Log.LogWarning("Failed to load saved beds: " + e.Message); }
+            catch (Exception e) { _loadedKey = null; ChooseYourBedPlugin.Log.LogWarning("Failed to load saved beds: " + e.Message); return false; }
             return true;
         }
 

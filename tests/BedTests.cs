@@ -169,4 +169,22 @@ public class BedTests
         Assert.Equal(("", 0), (BedStore.Beds[0].Id, BedStore.Beds[0].Pid));
         Assert.Equal(("1:9", 7), (BedStore.Beds[1].Id, BedStore.Beds[1].Pid));
     }
+
+    [Fact]
+    public void ASaveFileThatCannotBeReadForAMomentIsReadLaterAndNotOverwritten()
+    {
+        string dir = Directory.CreateTempSubdirectory("cyb").FullName;
+        string file = Path.Combine(dir, "BepInEx", "config", "ChooseYourBed", "Example_74.txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(file));
+        File.WriteAllText(file, "B|1:9|5|0.5|5|Old bed\n");
+        var locked = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None);
+        using var play = new Play(dir: dir, player: 74);
+        play.Run("bed A 100 40\nsleep A");
+        locked.Dispose();
+
+        play.Run("bed B 200 40\nsleep B");
+
+        Assert.Equal(new[] { "Old bed", "Meadows bed 1" }, BedStore.Beds.Select(b => b.Name));
+        Assert.Contains("B|1:9|5|0.5|5|Old bed", File.ReadAllLines(file));
+    }
 }
