@@ -369,19 +369,23 @@ public static class MapView
         }
 
         int hover = -1;
+        // The topmost hovered bed is found before any marker is drawn, so a covered bed under it
+        // is not drawn hot as well. Off-screen beds (see below) can never become the hover.
+        for (int i = 0; i < BedStore.Beds.Count; i++)
+        {
+            var q = ToScreen(inner, BedStore.Beds[i].Pos);
+            if (q.x < -40 || q.y < -40 || q.x > inner.width + 40 || q.y > inner.height + 40) continue;
+            if (over && new Rect(q.x - 14f * sc, q.y - 14f * sc, 28f * sc, 28f * sc).Contains(p)) hover = i;
+        }
         for (int i = 0; i < BedStore.Beds.Count; i++)
         {
             var b = BedStore.Beds[i];
             var pos = ToScreen(inner, b.Pos);
             // Off-screen beds are skipped with a 40 px margin, so a marker straddling the edge
-            // still draws. A skipped bed can never become the hover.
+            // still draws.
             if (pos.x < -40 || pos.y < -40 || pos.x > inner.width + 40 || pos.y > inner.height + 40) continue;
 
             float s = 28f * sc;
-            var hit = new Rect(pos.x - s / 2, pos.y - s / 2, s, s);
-            // Later beds overwrite the hover, so where markers overlap, the last drawn (topmost)
-            // one wins.
-            if (over && hit.Contains(p)) hover = i;
             bool hot = hover == i || ListHover == i;    // a list hover is the SAME hover - one ring, not two
 
             // A hot marker grows from 28 to 34 scaled pixels inside a 46-pixel ring.
