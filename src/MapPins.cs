@@ -57,8 +57,8 @@ public static class MapPins
                 // A pin missing from the map's list, for instance removed by the player, is
                 // dropped from tracking and re-added below.
                 bool present = all.Contains(kv.Value);
-                _names.TryGetValue(kv.Key, out var is_);
-                if (!show || !present || !BedStore.Beds.Contains(kv.Key) || is_ != kv.Key.Name)
+                _names.TryGetValue(kv.Key, out var pinnedName);
+                if (!show || !present || !BedStore.Beds.Contains(kv.Key) || pinnedName != kv.Key.Name)
                 {
                     if (present) mm.RemovePin(kv.Value);
                     (gone ?? (gone = new List<SavedBed>())).Add(kv.Key);

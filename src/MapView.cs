@@ -410,10 +410,10 @@ public static class MapView
         if (e.type == EventType.Repaint) MarkerHover = hover;     // remembered once per repaint
         // The marker hover beats the list hover. The bounds check covers a stale ListHover after
         // the bed list shrinks.
-        int hot2 = hover >= 0 ? hover : ListHover;
-        if (hot2 >= 0 && hot2 < BedStore.Beds.Count)              // one overlay, marker and list row alike - never both
+        int overlayBed = hover >= 0 ? hover : ListHover;
+        if (overlayBed >= 0 && overlayBed < BedStore.Beds.Count)              // one overlay, marker and list row alike - never both
         {
-            var b = BedStore.Beds[hot2];
+            var b = BedStore.Beds[overlayBed];
             string t = b.Name + "   —   " + BedStore.PrettyBiome(b.Pos)
                        + (haveDeath ? "   —   " + BedMenu.FormatDist(Vector3.Distance(death, b.Pos)) + " from where you died" : "")
                        + "   —   click to respawn here";
