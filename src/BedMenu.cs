@@ -252,7 +252,7 @@ namespace ChooseYourBed
                 ChooseBed(BedStore.Beds[picked]);
                 return;
             }
-            if (picked == -2)
+            if (picked == MapView.ClickedStones)
             {
                 ChooseStones();
                 return;

@@ -374,7 +374,7 @@ namespace ChooseYourBed
                 if (b.Name.StartsWith(biome + " bed")) n++;
             }
             Beds.Add(new SavedBed { Name = biome + " bed " + n, Pos = spawnPoint });
-            while (Beds.Count > Mathf.Max(1, ChooseYourBedPlugin.MaxBeds.Value)) Beds.RemoveAt(0);
+            while (Beds.Count > cap) Beds.RemoveAt(0);
             Save();
             ChooseYourBedPlugin.Log.LogInfo("Saved bed \"" + Beds[Beds.Count - 1].Name + "\" at " + spawnPoint.ToString("F0") + (explicitClaim ? " (claimed)" : " (found: already yours)") + ". " + Beds.Count + " saved.");
             if (Player.m_localPlayer != null)
