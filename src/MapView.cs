@@ -132,7 +132,7 @@ public static class MapView
     /// Rounds and clamps to a byte: 300.4 gives 255 and -2 gives 0, so the tilt multiplier can
     /// never wrap a colour channel.
     /// </summary>
-    static byte B(float v) { return (byte)Mathf.Clamp(Mathf.RoundToInt(v), 0, 255); }
+    static byte ClampByte(float v) { return (byte)Mathf.Clamp(Mathf.RoundToInt(v), 0, 255); }
 
     static bool Build()
     {
@@ -209,13 +209,13 @@ public static class MapView
                             {
                                 // Seabed: near-shore blue down to deep.
                                 float d = Mathf.Clamp01((water - e) / 25f);
-                                outPix[row + x] = new Color32(B(Mathf.Lerp(62, 24, d)), B(Mathf.Lerp(102, 46, d)), B(Mathf.Lerp(134, 78, d)), 255);
+                                outPix[row + x] = new Color32(ClampByte(Mathf.Lerp(62, 24, d)), ClampByte(Mathf.Lerp(102, 46, d)), ClampByte(Mathf.Lerp(134, 78, d)), 255);
                                 continue;
                             }
                             Color32 c = pix[i];
-                            // The game's pixel colour is scaled by tilt, and B clamps each channel
+                            // The game's pixel colour is scaled by tilt, and ClampByte clamps each channel
                             // into 0 to 255.
-                            outPix[row + x] = new Color32(B(c.r * tilt), B(c.g * tilt), B(c.b * tilt), 255);
+                            outPix[row + x] = new Color32(ClampByte(c.r * tilt), ClampByte(c.g * tilt), ClampByte(c.b * tilt), 255);
 
                             continue;
                         }
@@ -225,7 +225,7 @@ public static class MapView
                         int salt = 30 + ((x * 7 ^ (yd + y) * 13) & 7);
                         // The masked term is 0 to 7, so salt runs from 30 to 37 and the channels
                         // stay within 24 to 37, with a faint brown cast.
-                        outPix[row + x] = new Color32(B(salt), B(salt - 3), B(salt - 6), 255);
+                        outPix[row + x] = new Color32(ClampByte(salt), ClampByte(salt - 3), ClampByte(salt - 6), 255);
                     }
                 }
             }
@@ -321,11 +321,11 @@ public static class MapView
         // With an 800x600 rect and a 10000 m world, minPpm is 0.06 px/m; 2 px/m is the maximum
         // zoom.
         _ppm = Mathf.Clamp(_ppm, minPpm, 2f);
-        float M = _world * 0.5f;
+        float halfWorld = _world * 0.5f;
         // The centre may reach the world edge. Texture coordinates beyond [0,1] then show the
         // border pixels repeated, because of the Clamp wrap mode set in Build.
-        _cx = Mathf.Clamp(_cx, -M, M);
-        _cz = Mathf.Clamp(_cz, -M, M);
+        _cx = Mathf.Clamp(_cx, -halfWorld, halfWorld);
+        _cz = Mathf.Clamp(_cz, -halfWorld, halfWorld);
 
         // The visible world window, centred on (_cx,_cz), in [0,1] texture coordinates.
         float Rx = mapRect.width / (_ppm * _world), Ry = mapRect.height / (_ppm * _world);
